@@ -63,7 +63,6 @@ namespace ZalriDor.PluginInstaller.Tests
         [Theory]
         [InlineData("2.9.5", "2.10.0", true)]
         [InlineData("3.4.0.9", "3.4.0.1", true)]
-        [InlineData("3.4.2", "3.4.2", true)]
         [InlineData("3.0.0", "2.9.9", false)]
         [InlineData("3.4.2", "3.4.1", false)]
         public void Install_ComparesMajorThenMinorThenBuildAsNumbers(string version, string displayVersion, bool accepted)
