@@ -42,7 +42,7 @@ namespace ZalriDor.PluginInstaller.Tests
         public void LaunchBrowser_HandsTheAddressToTheShell_WhenTheBrowserFileIsMissing()
         {
             string address = Script("page");
-            SetOpenCommand(Registry.ClassesRoot, "", TestMachine.Folder + "/missing.exe %1");
+            SetOpenCommand(Registry.ClassesRoot, "", Folder + "/missing.exe %1");
 
             MorphCheckUtil.LaunchBrowser(null, address);
 

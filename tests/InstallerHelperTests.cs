@@ -102,13 +102,13 @@ namespace ZalriDor.PluginInstaller.Tests
             Install("3.4.0", "VP-1");
             Install("3.4.0", "VP-2");
 
-            Helper("VP-1", "", "", "", "").Uninstall(null);
+            Helper("VP-1").Uninstall(null);
 
             XmlNodeList plugins = Plugins();
             Assert.Equal(1, plugins.Count);
             Assert.Equal("VP-2", plugins[0]["PCode"].InnerText);
 
-            Helper("VP-2", "", "", "", "").Uninstall(null);
+            Helper("VP-2").Uninstall(null);
 
             Assert.False(File.Exists(PluginsFile));
         }
@@ -121,7 +121,7 @@ namespace ZalriDor.PluginInstaller.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(PluginsFile));
             File.WriteAllText(PluginsFile, content);
 
-            Helper("VP-1", "", "", "", "").Uninstall(null);
+            Helper("VP-1").Uninstall(null);
 
             Assert.Equal(kept, File.Exists(PluginsFile));
         }

@@ -71,28 +71,29 @@ namespace ZalriDor.PluginInstaller.Tests
             }
         }
 
-        public static InstallerHelper Helper(string productID, string version, string pcode, string addon, string installAppName)
+        public static InstallerHelper Helper(string productID)
         {
             InstallerHelper helper = new InstallerHelper();
             helper.Context = new InstallContext();
-            helper.Context.Parameters["addon"] = addon;
-            helper.Context.Parameters["product"] = "stand-in host app";
             helper.Context.Parameters["productID"] = productID;
-            helper.Context.Parameters["version"] = version;
-            helper.Context.Parameters["pcode"] = pcode;
-            helper.Context.Parameters["assembly"] = "/opt/plugins/" + pcode + ".dll";
-            helper.Context.Parameters["installappname"] = installAppName;
             return helper;
         }
+
+        public static List<string> DialogTexts = new List<string>();
 
         /// <summary>
         /// Runs Install as the host does. When the upgrade dialog shows, its texts are kept in
         /// DialogTexts and OK is pressed.
         /// </summary>
-        public static List<string> DialogTexts = new List<string>();
-
-        public static void Install(string version, string pcode = "VP-1", string addon = "Voice Pack", string installAppName = "VoicePack")
+        public static void Install(string version, string pcode = "VP-1", string addon = "Voice Pack")
         {
+            InstallerHelper helper = Helper("7");
+            helper.Context.Parameters["addon"] = addon;
+            helper.Context.Parameters["product"] = "stand-in host app";
+            helper.Context.Parameters["version"] = version;
+            helper.Context.Parameters["pcode"] = pcode;
+            helper.Context.Parameters["assembly"] = "/opt/plugins/" + pcode + ".dll";
+            helper.Context.Parameters["installappname"] = "VoicePack";
             List<string> dialogTexts = DialogTexts = new List<string>();
             EventHandler pressOK = (sender, e) =>
             {
@@ -110,7 +111,7 @@ namespace ZalriDor.PluginInstaller.Tests
             Application.Idle += pressOK;
             try
             {
-                Helper("7", version, pcode, addon, installAppName).Install(new System.Collections.Hashtable());
+                helper.Install(new System.Collections.Hashtable());
             }
             finally
             {
