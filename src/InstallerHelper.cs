@@ -57,13 +57,13 @@ namespace ZalriDor.PluginInstaller
             int prodId;
             // The purchase-link update runs before the version check and whatever its result. It
             // needs a non-empty installappname and a productID that parses as an int.
-            if (installAppName.Length > 0 &&
+            if (!string.IsNullOrEmpty(installAppName) &&
                  int.TryParse(productID, out prodId)) 
             {
                 CrumbHandler.InstallCrumbUpdate(prodId, installAppName);
             }
 
-            if (productName.Length > 0 && productMinVerStr.Length > 0)
+            if (!string.IsNullOrEmpty(productName) && !string.IsNullOrEmpty(productMinVerStr))
             {
                 // Any exception while scanning, such as a missing key or a version string
                 // CompareVersions cannot parse, leaves verifyMVPro false and so aborts the

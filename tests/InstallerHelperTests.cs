@@ -52,9 +52,13 @@ namespace ZalriDor.PluginInstaller.Tests
         }
 
         [Fact]
-        public void Install_WithAnEmptyVersion_ChecksNothingAndRecordsNothing()
+        public void Install_WithAnEmptyOrMissingVersion_ChecksNothingAndRecordsNothing()
         {
             Install("");
+            Helper("7").Install(new System.Collections.Hashtable());
+            InstallerHelper withAppName = Helper("7");
+            withAppName.Context.Parameters["installappname"] = "VoicePack";
+            withAppName.Install(new System.Collections.Hashtable());
 
             Assert.Empty(DialogTexts);
             Assert.False(File.Exists(PluginsFile));
