@@ -116,7 +116,9 @@ namespace ZalriDor.PluginInstaller
                                 }
                             }
                         }
+                        product.Close();
                     }
+                    uninstallKey.Close();
                 }
                 catch
                 {
@@ -133,6 +135,7 @@ namespace ZalriDor.PluginInstaller
                     FormMorphVOXUpdate msgForm = new FormMorphVOXUpdate(friendlyName, productMinVerStr);
                     msgForm.TopMost = true;
                     msgForm.ShowDialog();
+                    msgForm.Dispose();
                     // abort installation
                     throw new InstallException("Installation Aborted: Upgrade to MorphVOX Pro version " + productMinVerStr + " is required.");
                 }

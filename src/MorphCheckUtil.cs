@@ -31,6 +31,7 @@ namespace ZalriDor.PluginInstaller
         if (-1 == httpClientValue.IndexOf(".exe"))
         {
           // local machine
+          key.Close();
           key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Classes\HTTP\shell\open\command", false);
 
           // get default value
