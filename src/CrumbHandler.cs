@@ -27,16 +27,16 @@ namespace ZalriDor.PluginInstaller
     /// <summary>
     /// All exceptions are swallowed, so a marker problem never affects the install.
     /// </summary>
-    public static void InstallCrumbUpdate(int progID, string installerPrefix)
+    public static void InstallCrumbUpdate(int prodID, string installerPrefix)
     {
       try
       {
         int adid;
         string adType;
         // look for the install crumb.
-        if (GetInstallCrumbInfo(progID, installerPrefix, out adid, out adType))
+        if (GetInstallCrumbInfo(prodID, installerPrefix, out adid, out adType))
         {
-          UpdateAdid(progID, installerPrefix, adid, adType);
+          UpdateAdid(prodID, installerPrefix, adid, adType);
         }
       }
       catch { }
@@ -48,12 +48,12 @@ namespace ZalriDor.PluginInstaller
     /// trims to "Pre_a-42-RN" and yields adid 42, type "RN". "Pre_a-42" yields type "SB". A name
     /// under three characters throws, and the caller catches it.
     /// </summary>
-    private static bool GetInstallCrumbInfo(int progID, string installerPrefix, out int adid, out string adType)
+    private static bool GetInstallCrumbInfo(int prodID, string installerPrefix, out int adid, out string adType)
     {
       bool retValue = false;
       adid = 0;
       adType = string.Empty;
-      string filePath = CheckForInstallCrumb(progID, installerPrefix);
+      string filePath = CheckForInstallCrumb(prodID, installerPrefix);
       if (filePath.Length > 0)
       {
         char[] sep = new char[] { '-' };
@@ -84,13 +84,13 @@ namespace ZalriDor.PluginInstaller
           }
           catch
           {
-            DeleteInstallCrumb(progID, installerPrefix);
+            DeleteInstallCrumb(prodID, installerPrefix);
           }
         }
         else
         {
           // file exists, but has no type value in the name.
-          DeleteInstallCrumb(progID, installerPrefix);
+          DeleteInstallCrumb(prodID, installerPrefix);
         }
       }
       return retValue;
@@ -225,7 +225,7 @@ namespace ZalriDor.PluginInstaller
       return "SBSSettings-" + prodID + ".xml";
     }
 
-    private static string CheckForInstallCrumb(int progID, string installerPrefix)
+    private static string CheckForInstallCrumb(int prodID, string installerPrefix)
     {
       string installFile = string.Empty;
       try
@@ -291,7 +291,7 @@ namespace ZalriDor.PluginInstaller
     /// <summary>
     /// Both hives are cleaned regardless of which one held the marker.
     /// </summary>
-    private static void DeleteInstallCrumb(int progID, string installerPrefix)
+    private static void DeleteInstallCrumb(int prodID, string installerPrefix)
     {
       // see if it is in LM
       try
